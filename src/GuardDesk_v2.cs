@@ -50,7 +50,7 @@ namespace GuardDesk {
             f.IpPanel.Children.Add(f.EditIps);
             f.SetIps(Allocations(options), false);
             AddPreferenceRow(stack, "分配的出口 IP", "每行一个，以此判断出口是否一致。", f.IpPanel);
-            var exitButton = ButtonOf("重新检测并锁定", delegate { PinCurrentExit(f); });
+            var exitButton = ButtonOf("重新检测并锁定", delegate { DiscoverNetworkAddressAsync(f); });
             useObservedExit = exitButton;
             AddPreferenceRow(stack, "锁定当前出口 IP", "单次实测默认出口。已有地址只验证，新地址经确认后追加。暂停期间也可使用。", exitButton);
             f.Countries = PreferenceField(stack, "允许的地区", "国家代码，逗号分隔，例如 FR, DE。", options.AllowedCountries, 512, 230);

@@ -32,10 +32,10 @@ namespace GuardDesk
         void AddOneClickEnvironmentCard()
         {
             var panel = Stack(); var actions = new WrapPanel();
-            oneClickEnablePublicButton = ButtonOf("一键配置并启用公网巡检", async delegate { await PublicAutomation(); }, true);
+            oneClickEnablePublicButton = ButtonOf("一键配置并启用公网巡检", async delegate { await ConfigureCurrentEnvironment(true); }, true);
             AutomationProperties.SetAutomationId(oneClickEnablePublicButton, "env-configure-enable-public");
             oneClickEnablePublicButton.Margin = new Thickness(0, 0, 7, 0); actions.Children.Add(oneClickEnablePublicButton);
-            oneClickEnvironmentButton = ButtonOf("一键读取并配置", async delegate { await OneClickEnvironment(); }, false);
+            oneClickEnvironmentButton = ButtonOf("一键读取并配置", async delegate { await ConfigureCurrentEnvironment(false); }, false);
             AutomationProperties.SetAutomationId(oneClickEnvironmentButton, "env-configure-one-click"); actions.Children.Add(oneClickEnvironmentButton); panel.Children.Add(actions);
             Gap(panel, 7); oneClickEnvironmentScope = Description(""); AutomationProperties.SetAutomationId(oneClickEnvironmentScope, "env-configure-scope"); panel.Children.Add(oneClickEnvironmentScope);
             // User feedback stays outside AutomationProperties.Name. FormMessage's warning status
@@ -127,24 +127,50 @@ namespace GuardDesk
         }
         void BuildToolCards()
         {
-            var tiles = new UniformGrid { Columns = 3 }; var details = Stack();
+            var tiles = new UniformGrid { Columns = 4 }; var details = Stack();
             var baseline = Stack(); baseline.Children.Add(Description("使用本轮实测值填写分配表单，再核对并保存。")); Gap(baseline, 6); baseline.Children.Add(ButtonOf("预览并采用本次巡检基准", PreviewBaseline, false)); baselineMessage = FormMessage(baseline);
             residueReadings = Stack();
-            string[] names = { "手动预览基准", "安装客户端", "残留检查" };
-            Panel[] panels = { baseline, clientReadings, residueReadings };
+            var import = Stack(); import.Children.Add(Description("读取原版环境守护的 config.json，导入前先备份当前设置。")); Gap(import, 6); import.Children.Add(ButtonOf("导入原版设置", ImportOriginalEnvironment, false)); importMessage = FormMessage(import);
+            string[] names = { "手动预览基准", "安装客户端", "残留检查", "导入原版设置" };
+            Panel[] panels = { baseline, clientReadings, residueReadings, import };
             for (int i = 0; i < names.Length; i++)
             {
                 int index = i;
                 var label = Stack(); label.Children.Add(Label(names[i], 14, "Ink", true));
-                var summary = Label(i == 0 ? "预览本地配置" : "来自最近巡检", 12, "Muted");
+                var summary = Label(i == 0 ? "预览本地配置" : i == 3 ? "原版 config.json" : "来自最近巡检", 12, "Muted");
                 if (i == 1) clientTileSummary = summary; if (i == 2) residueTileSummary = summary;
                 Gap(label, 3); label.Children.Add(summary);
                 var tile = ButtonOf(names[i], delegate { SelectEnvironmentTool(selectedTool == index ? -1 : index); }, false); tile.Content = label;
-                tile.HorizontalAlignment = HorizontalAlignment.Stretch; tile.HorizontalContentAlignment = HorizontalAlignment.Left; tile.Padding = new Thickness(11, 9, 11, 9); tile.Margin = new Thickness(i == 0 ? 0 : 3, 0, i == 2 ? 0 : 3, 0); AutomationProperties.SetName(tile, names[i]); AutomationProperties.SetHelpText(tile, "展开或收起详情");
+                tile.HorizontalAlignment = HorizontalAlignment.Stretch; tile.HorizontalContentAlignment = HorizontalAlignment.Left; tile.Padding = new Thickness(11, 9, 11, 9); tile.Margin = new Thickness(i == 0 ? 0 : 3, 0, i == names.Length - 1 ? 0 : 3, 0); AutomationProperties.SetName(tile, names[i]); AutomationProperties.SetHelpText(tile, "展开或收起详情");
                 tiles.Children.Add(tile); environmentTiles[i] = tile;
                 var container = Card(panels[i]); container.Margin = new Thickness(0, 6, 0, 0); container.Padding = new Thickness(11, 9, 11, 9); environmentPanels[i] = container; details.Children.Add(container);
             }
             body.Children.Add(tiles); body.Children.Add(details); SelectEnvironmentTool(selectedTool);
+        }
+
+        // 导入原版设置：确认、备份、合并，再经 SaveOptions 保存；任一字段无效则整体不导入。
+        void ImportOriginalEnvironment()
+        {
+            string path = OriginalEnvironment.DefaultPath;
+            if (!File.Exists(path)) { SetFormMessage(importMessage, "未找到原版配置（" + path + "）。", true); return; }
+            if (MessageBox.Show(this, "将用原版配置中的出口、地区、时区、语言、巡检间隔、暂停、软路由与开机自启设置替换当前对应项，导入前备份当前设置。继续？",
+                "导入原版设置", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel) != MessageBoxResult.OK || !CanUseGuard) return;
+            string text;
+            bool failed = true;
+            try
+            {
+                string backup = store.BackupSettingsForImport();
+                int changed;
+                Options next = OriginalEnvironment.Merge(path, options, out changed);
+                failed = changed > 0 && !SaveOptions(next, "已导入原版环境设置", false);
+                text = changed == 0 ? "原版配置与当前设置一致，没有需要导入的字段。" : failed ? "导入未保存。" + ioIssue
+                    : "已导入 " + changed + " 项设置。" + (backup == null ? "" : "原设置已备份到 " + backup + "。");
+            }
+            catch (InvalidDataException error) { text = "没有导入：" + error.Message; }
+            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is System.Security.SecurityException)
+            { text = "没有导入：原版配置或备份读写失败（" + error.GetType().Name + "）。"; }
+            RenderPage();
+            SetFormMessage(importMessage, text, failed);
         }
 
         void SelectEnvironmentTool(int index)
@@ -316,13 +342,21 @@ namespace GuardDesk
                     installationNotes.Remove(clientId);
                     MessageBox.Show(this, messageText + "\nGuardDesk 将重新检查客户端状态。", title,
                         MessageBoxButton.OK, severity == "warn" ? MessageBoxImage.Warning : MessageBoxImage.Information);
-                    try { RunCheck(); PublishConfig(); }
+                    try { Scan("安装后复查"); RenderPage(); }
                     finally { Notify(title + "：" + messageText + " 已重新检查客户端状态。", severity); }
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception || ex is OverflowException || ex is NotSupportedException || ex is UnauthorizedAccessException || ex is ObjectDisposedException || ex is System.Security.SecurityException)
             { Notify(title + "安装没有完成。", "error"); MessageBox.Show(this, title + "安装没有完成。", title, MessageBoxButton.OK, MessageBoxImage.Warning); }
             finally { installingClient = null; RenderPage(); }
+        }
+
+        // 安装结果记入事件；开启提醒时再弹出托盘通知，图标按严重度。
+        void Notify(string text, string severity)
+        {
+            AddEvent(severity == "error" ? "bad" : severity, "客户端安装", text);
+            if (options.Notify) ShowTrayMessage(2, text, severity == "error" ? Forms.ToolTipIcon.Error
+                : severity == "warn" ? Forms.ToolTipIcon.Warning : Forms.ToolTipIcon.Info);
         }
 
         static string ObservedOffset(string text)

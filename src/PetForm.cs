@@ -81,6 +81,11 @@ namespace GuardDesk
             Invalidate();
         }
 
+        public void SetPresentation(int severity, string text, string exit)
+        {
+            SetStatus(GuardSeverity.Code(severity), string.IsNullOrEmpty(exit) ? text : text + "\n出口 " + exit);
+        }
+
         protected override void OnVisibleChanged(EventArgs e)
         {
             base.OnVisibleChanged(e);

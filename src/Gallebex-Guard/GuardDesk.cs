@@ -38,7 +38,8 @@ namespace GuardDesk {
       this.membershipManaged = membershipManaged || membershipPreview;
       this.membershipPreview = membershipPreview;
       this.pinProbe = pinProbe ?? NetworkAudit.ProbeDefaultExit;
-      this.scanRunner = scanRunner ?? CollectChecks;
+      this.scanRunner = scanRunner ?? RunChecksAsync;
+      resolveFakeIp = LocalAudit.ResolveFakeIp;
       if (this.membershipManaged) {
         page = 5;
         options = membershipPreview ? new Options { Theme = "dark" } : store.ReadNavigationAppearance();
@@ -97,6 +98,10 @@ namespace GuardDesk {
       };
       SystemEvents.UserPreferenceChanged += OnPreferenceChanged;
       WatchNetworkChanges();
+      // 每秒的状态节拍：缓存为空或新网络缺少路径证据时自动补查 Fake-IP。
+      statusTick = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+      statusTick.Tick += (_, __) => { if (NeedsDnsSample(results, NetworkGeneration)) ResolveFakeIpFromStatus(NetworkGeneration); };
+      statusTick.Start();
     }
 
     void StartConfiguredChecks() {

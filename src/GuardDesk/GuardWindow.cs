@@ -96,7 +96,7 @@ namespace GuardDesk {
                 var candidate = options.Copy();
                 candidate.ExpectedIps = addition;
                 candidate.ExpectedIp = addition.Split('\n')[0];
-                if (!WithCurrentNetwork(generation, () => options.Save(candidate)))
+                if (!WithCurrentNetwork(generation, () => SaveOptions(candidate, "已锁定当前出口", false)))
                 {
                     if (!CanFinishPin(form, generation, cancel.Token)) throw new OperationCanceledException();
                     SetFormMessage(activeEnvironmentMessage, "本次锁定未保存。" + ioIssue, true);

@@ -59,6 +59,12 @@ namespace GuardDesk {
 
         internal static bool IsRetired(CheckResult row) { return row.Id == "udp_leak"; }
 
+        // A scan row carrying the catalog's Id, Group and Name.
+        internal static CheckResult Row(string id, string state) {
+            var entry = ById[id];
+            return new CheckResult { Id = id, Group = entry.Group, Name = entry.Name, State = state };
+        }
+
         internal static List<CheckResult> Rows(IEnumerable<CheckResult> observed, bool networkChanged = false) {
             var measured = (networkChanged ? Enumerable.Empty<CheckResult>() : observed.Where(row => !IsRetired(row))).ToLookup(row => row.Id, StringComparer.Ordinal);
             var pendingReason = networkChanged ? "待复测" : measured.Count == 0 ? "尚未巡检" : "未取得结果";

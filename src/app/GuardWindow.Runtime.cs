@@ -33,66 +33,10 @@ namespace GuardDesk
             }
         }
 
-        private static async System.Threading.Tasks.Task<System.Collections.Generic.List<CheckResult>> CollectChecks(Options config, CancellationToken token)
+        // 计时器、托盘、桌宠与各按钮的巡检入口。
+        private void Scan(string reason)
         {
-            var rows = new System.Collections.Generic.List<CheckResult>();
-            await System.Threading.Tasks.Task.Run(() => LocalAudit.RunLocal(config, rows), token);
-            return await RuntimeScan.CollectNetwork(config, rows, token, GuardNetworkProbe.Run);
-        }
-
-        private async void Scan(string reason)
-        {
-            if (!CanUseGuard || busy) return;
-            var source = new CancellationTokenSource();
-            runningScan = source;
-            long generation = NetworkGeneration;
-            runningScanGeneration = generation;
-            long environmentAtStart = environmentRevision;
-            busy = true;
-            RefreshStatus();
-            try
-            {
-                Options snapshot = options.Copy();
-                System.Collections.Generic.List<CheckResult> rows = await CollectChecks(snapshot, source.Token);
-                if (!CanUseGuard) return;
-                if (ReferenceEquals(runningScan, source)) runningScan = null;
-                if (environmentAtStart != environmentRevision)
-                {
-                    decision.Reset();
-                    if (CanUseGuard)
-                    {
-                        busy = false;
-                        Schedule();
-                        RefreshStatus();
-                    }
-                    return;
-                }
-                GuardSnapshot before = ParityStatus.Evaluate(options, WithManualFakeIp(results), lastScan, false, addressesMasked, NetworkNeedsScan);
-                results = rows;
-                lastScan = DateTime.Now;
-                lastScanNetworkGeneration = generation;
-                CheckResult exitCheck = CheckData.First(rows, "exit");
-                GuardSnapshot evaluation = ParityStatus.Evaluate(options, WithManualFakeIp(rows), lastScan, false, addressesMasked, NetworkNeedsScan);
-                bool severityChanged = evaluation.Severity != before.Severity;
-                if (severityChanged && options.Notify)
-                {
-                    ShowTrayMessage(0, evaluation.Headline + "。" + evaluation.Detail,
-                        evaluation.Severity == 2
-                            ? Forms.ToolTipIcon.Warning
-                            : Forms.ToolTipIcon.Info);
-                }
-                AddEvent(severityChanged ? GuardSeverity.Code(evaluation.Severity) : (evaluation.Severity == 0 ? "ok" : "warn"),
-                    severityChanged ? evaluation.Headline : "已完成" + reason,
-                    "当前状态：" + evaluation.Headline + "。");
-                string displayedExitText = ParityStatus.Mask(CurrentExit(exitCheck), addressesMasked);
-                RefreshStatus();
-                if (tray != null) tray.Text = NotifyText();
-                if (pet != null) pet.SetPresentation(evaluation.Severity, evaluation.Headline + "。" + evaluation.Detail, displayedExitText);
-                if (page == 0 || page == 1 || page == 3) RenderPage();
-            }
-            catch (OperationCanceledException) { if (ReferenceEquals(runningScan, source)) runningScan = null; }
-            catch (Exception error) { AddEvent("warn", "检测失败", error.GetBaseException().GetType().Name); }
-            finally { if (ReferenceEquals(runningScan, source)) runningScan = null; source.Dispose(); if (CanUseGuard) { busy = false; Schedule(); RefreshStatus(); } else busy = false; }
+            StartScan(reason);
         }
 
         private void AddEvent(string state, string title, string detail)
@@ -207,6 +151,7 @@ namespace GuardDesk
             if (!runtimeStarted) return;
             runtimeStarted = false;
             timer.Stop();
+            statusTick.Stop();
             StopNetworkChanges();
             if (runningScan != null) { runningScan.Cancel(); runningScan = null; }
             busy = false;

@@ -121,8 +121,9 @@ namespace GuardDesk
                 return;
             }
             var oldById = results.ToDictionary(r => r.Id);
+            GuardSnapshot before = GuardView();
             bool oldDnsCheckpointCurrent = NeedsDnsSample(checked_, scanGeneration);
-            if (!WithCurrentNetwork(scanGeneration, () => { lastScan = DateTime.Now; results = checked_; return true; }))
+            if (!WithCurrentNetwork(scanGeneration, () => { lastScan = DateTime.Now; results = checked_; lastScanNetworkGeneration = scanGeneration; return true; }))
             {
                 Schedule();
                 RefreshStatus();
@@ -143,16 +144,22 @@ namespace GuardDesk
                     if (problem || (hadPrevious && row.Id == "egress_default" && previous.Value != row.Value)) alerts.Add(row);
                 }
             }
-            if (reason != "自动巡检" || changes.Count > 0)
+            GuardSnapshot evaluation = GuardView();
+            bool severityChanged = evaluation.Severity != before.Severity;
+            if (reason != "自动巡检" || changes.Count > 0 || severityChanged)
             {
                 events.InsertRange(0, changes);
-                AddEvent(OverallState(), reason, string.Format("共 {0} 项，{1} 项异常，{2} 项注意，{3} 项待确认。", results.Count, results.Count(r => r.State == "bad"), results.Count(r => r.State == "warn"), results.Count(r => r.State == "unknown")));
+                AddEvent(severityChanged ? GuardSeverity.Code(evaluation.Severity) : OverallState(), severityChanged ? evaluation.Headline : reason, string.Format("共 {0} 项，{1} 项异常，{2} 项注意，{3} 项待确认。", results.Count, results.Count(r => r.State == "bad"), results.Count(r => r.State == "warn"), results.Count(r => r.State == "unknown")));
             }
-            WithCurrentNetwork(scanGeneration, () => { lastNetworkAt = DateTime.Now; return true; });
+            if (severityChanged && options.Notify)
+                ShowTrayMessage(0, evaluation.Headline + "。" + evaluation.Detail, evaluation.Severity == 2
+                    ? System.Windows.Forms.ToolTipIcon.Warning : System.Windows.Forms.ToolTipIcon.Info);
+            if (decision.Evaluate(options, results)) ApplyAutomaticClose();
             Schedule();
             RefreshStatus();
+            if (pet != null) pet.SetPresentation(evaluation.Severity, evaluation.Headline + "。" + evaluation.Detail, MaskAddress(CurrentExit(Observation("egress_default"))));
             if (page == 0 || page == 1 || page == 3) RenderPage();
-            if (oldDnsCheckpointCurrent) CheckDnsSample(scanGeneration);
+            if (oldDnsCheckpointCurrent) ResolveFakeIpFromStatus(scanGeneration);
         }
 
         async System.Threading.Tasks.Task ConfigureCurrentEnvironment(bool enablePublicChecks)

@@ -17,6 +17,7 @@ namespace GuardDesk
         public Boolean GatewayMode = false;
         public Boolean StartAtLogin = false;
         public Int32 Interval = 60;
+        public Int32 IpTimeoutSeconds = 8;
         public Boolean Automatic = true;
         public Boolean PetVisible = true;
         public Boolean Notify = true;

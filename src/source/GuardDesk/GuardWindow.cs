@@ -40,8 +40,8 @@ namespace GuardDesk
         readonly LocalStore store;
         Options options;
         List<GuardEvent> events;
-        List<CheckResult> results;
-        readonly DispatcherTimer timer;
+        List<CheckResult> results = new List<CheckResult>();
+        readonly DispatcherTimer timer = new DispatcherTimer();
         WinForms.NotifyIcon tray;
         WinForms.ContextMenuStrip menu;
         PetForm pet;
@@ -68,9 +68,12 @@ namespace GuardDesk
         CancellationTokenSource runningScan;
         long runningScanGeneration;
         readonly Func<Options, System.Threading.CancellationToken, Task<List<CheckResult>>> scanRunner;
-        readonly GuardDecision decision;
-        readonly string[] titles, subtitles, icons;
-        string checkFilter, eventFilter;
+        readonly GuardDecision decision = new GuardDecision();
+        readonly string[] titles = { "概览", "检查项", "环境配置", "事件", "设置", "会员" };
+        readonly string[] subtitles = { "出口与本机环境的总体状态。", "逐项查看本轮巡检的结果与判定依据。", "管理这台电脑的巡检基准。",
+            "出口变化、异常与处置记录。", "巡检、提醒与界面偏好。", "" };
+        readonly string[] icons = { "\uE80F", "\uE8FD", "\uE774", "\uE81C", "\uE713", "\uE8D7" };
+        string checkFilter = "all", eventFilter = "all";
         StackPanel body, residueReadings;
         ScrollViewer scroll;
         DockPanel pageHeader;
@@ -88,7 +91,7 @@ namespace GuardDesk
         Button useObservedExit;
         Options environmentBaseline;
         EnvironmentForm environmentForm;
-        TextBlock baselineMessage;
+        TextBlock baselineMessage, importMessage;
         string installingClient;
         readonly Dictionary<string, string> installationNotes = new Dictionary<string, string>();
         DateTime? lastScan;
@@ -98,7 +101,8 @@ namespace GuardDesk
         CheckResult pinReading;
         TextBlock environmentExitWhen;
         Func<CancellationToken, bool, CheckResult> resolveFakeIp;
-        readonly Stopwatch fakeIpClock = new Stopwatch();
+        readonly Stopwatch fakeIpClock = Stopwatch.StartNew();
+        DispatcherTimer statusTick;
         TimeSpan nextAutomaticFakeIp = TimeSpan.Zero;
         CancellationTokenSource pendingFakeIp;
         long fakeIpGeneration;

@@ -241,7 +241,7 @@ namespace GuardDesk
             stack.Children.Add(detail);
             Button retry = ButtonOf("重试出口并启用", async () =>
             {
-                await OneClickSetup();
+                await ConfigureCurrentEnvironment(true);
             });
             AutomationProperties.SetAutomationId(retry, "overview-retry-public");
             retry.Margin = new Thickness(0, 6, 0, 0);
