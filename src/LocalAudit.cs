@@ -39,12 +39,12 @@ namespace GuardDesk
             internal readonly FakeIpEvidence FakeIp = new FakeIpEvidence();
         }
 
-        [DataContract] sealed class Rules { [DataMember(Name = "rules")] internal Rule[] Items; }
+        [DataContract] sealed class Rules { [DataMember(Name = "rules")] internal Rule[] Items { get; set; } }
         [DataContract] sealed class Rule
         {
-            [DataMember(Name = "type")] internal string Type;
-            [DataMember(Name = "payload")] internal string Payload;
-            [DataMember(Name = "proxy")] internal string Proxy;
+            [DataMember(Name = "type")] internal string Type { get; set; }
+            [DataMember(Name = "payload")] internal string Payload { get; set; }
+            [DataMember(Name = "proxy")] internal string Proxy { get; set; }
         }
 
         internal static List<CheckResult> Run(Options config)
