@@ -229,6 +229,7 @@ namespace GuardDesk
             row.FakeIpMatches = answers.Select(a => a.Addresses.Length == 0 ? (bool?)null
                 : a.Addresses.Any(ip => ranges.Any(r => FakeIpProfile.Contains(r, ip)))).ToArray();
             row.FakeIpCacheEmpty = answers.All(a => a.Addresses.Length == 0 && a.NoAddress);
+            row.ObservedAt = DateTime.Now;
             var lines = answers.Select((a, i) => DnsReceiveEvidence.Hosts[i] + "：" + (a.Addresses.Length == 0 ? a.Outcome
                 : string.Join("、", a.Addresses.Select(ip => ip.ToString())) + (row.FakeIpMatches[i] == true ? "（Fake-IP 段内）" : "（真实地址）")));
             if (row.FakeIpMatches.Contains(false)) row.State = "warn";

@@ -88,6 +88,8 @@ namespace GuardDesk {
       runtimeStarted = true;
       tray = new System.Windows.Forms.NotifyIcon();
       menu = new System.Windows.Forms.ContextMenuStrip();
+      // 桌宠是 WPF 消息循环里的 WinForms 窗体：开启互操作，WinForms 才预处理它的按键。
+      System.Windows.Forms.Integration.WindowsFormsHost.EnableWindowsFormsInterop();
       pet = new PetForm();
       MakeTray();
       pet.OpenRequested += OpenWindow;

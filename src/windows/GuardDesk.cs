@@ -154,6 +154,10 @@ namespace GuardDesk
             if (severityChanged && options.Notify)
                 ShowTrayMessage(0, evaluation.Headline + "。" + evaluation.Detail, evaluation.Severity == 2
                     ? System.Windows.Forms.ToolTipIcon.Warning : System.Windows.Forms.ToolTipIcon.Info);
+            else if (alerts.Count > 0 && options.Notify)
+                ShowTrayMessage(1, "本轮发现：" + string.Join("；", alerts.Select(row => row.Name + " · " + CheckLabel(row)
+                    + (row.Id == "egress_default" && !string.IsNullOrEmpty(row.Value) ? "，出口 " + MaskAddress(row.Value) : ""))), alerts.Any(row => row.State == "bad")
+                    ? System.Windows.Forms.ToolTipIcon.Warning : System.Windows.Forms.ToolTipIcon.Info);
             if (decision.Evaluate(options, results)) ApplyAutomaticClose();
             Schedule();
             RefreshStatus();

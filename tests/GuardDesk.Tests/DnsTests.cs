@@ -208,6 +208,7 @@ namespace GuardDesk
             CheckResult fake = LocalAudit.FakeIp(new[] { Answer(0, null, "28.0.0.9"), Answer(0, null, "28.1.2.3") }, evidence);
             Assert.Equal("ok", fake.State);
             Assert.Equal(new bool?[] { true, true }, fake.FakeIpMatches);
+            Assert.NotNull(fake.ObservedAt);
             CheckResult real = LocalAudit.FakeIp(new[] { Answer(0, null, "28.0.0.9"), Answer(0, null, "198.18.0.5") }, evidence);
             Assert.Equal("warn", real.State);
             Assert.Equal(new bool?[] { true, false }, real.FakeIpMatches);

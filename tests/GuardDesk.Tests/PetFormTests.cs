@@ -19,12 +19,12 @@ namespace GuardDesk
         {
             using (var pet = new PetForm())
             {
+                pet.SetPresentation(0, "待确认。", "");
+                Assert.Equal("环境守护桌宠，待确认。", pet.AccessibleName);
+                Assert.Equal(Color.FromArgb(135, 133, 136).ToArgb(), Badge(pet).ToArgb());
                 pet.SetPresentation(2, "默认出口 · IP 不符。请核对。", "1.2.3.4");
                 Assert.Equal("环境守护桌宠，默认出口 · IP 不符。请核对。\n出口 1.2.3.4", pet.AccessibleName);
                 Assert.Equal(Color.FromArgb(196, 55, 42).ToArgb(), Badge(pet).ToArgb());
-                pet.SetPresentation(0, "实测出口与预期一致。", "");
-                Assert.Equal("环境守护桌宠，实测出口与预期一致。", pet.AccessibleName);
-                Assert.Equal(Color.FromArgb(34, 145, 100).ToArgb(), Badge(pet).ToArgb());
             }
         }
     }

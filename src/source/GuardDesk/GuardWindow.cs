@@ -105,7 +105,7 @@ namespace GuardDesk
         DispatcherTimer statusTick;
         TimeSpan nextAutomaticFakeIp = TimeSpan.Zero;
         CancellationTokenSource pendingFakeIp;
-        long fakeIpGeneration;
+        long fakeIpGeneration = -1;
         CheckResult fakeIpResult;
         bool fakeIpSuperseded;
         string ioIssue, lastIconState, lastWindowIconState;
