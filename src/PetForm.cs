@@ -84,8 +84,7 @@ namespace GuardDesk
         public void SetPresentation(int severity, string text, string exit)
         {
             // Keep the badge RefreshStatus set; a severity only raises it to warn or bad.
-            int shown = state == "bad" ? 2 : state == "warn" ? 1 : 0;
-            SetStatus(severity > shown ? GuardSeverity.Code(severity) : state, string.IsNullOrEmpty(exit) ? text : text + "\n出口 " + exit);
+            SetStatus(severity > GuardSeverity.Of(state) ? GuardSeverity.Code(severity) : state, string.IsNullOrEmpty(exit) ? text : text + "\n出口 " + exit);
         }
 
         protected override void OnVisibleChanged(EventArgs e)

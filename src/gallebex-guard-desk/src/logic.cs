@@ -16,12 +16,13 @@ namespace GuardDesk
         internal string State, Headline, Detail, Actual, Expected, Comparison, ComparisonState, Country;
         internal string CountryComparison, CountryComparisonState, When, Mode, Rate, GroupSummary;
         internal bool Paused, Busy, Masked;
-        internal int Severity { get { return State == "bad" ? 2 : State == "warn" ? 1 : 0; } }
+        internal int Severity { get { return GuardSeverity.Of(State); } }
     }
 
     internal static class GuardSeverity
     {
         // 严重度（0 平静、1 注意、2 异常）对应的事件状态。
+        internal static int Of(string state) { return state == "bad" ? 2 : state == "warn" ? 1 : 0; }
         internal static string Code(int severity) { return severity >= 2 ? "bad" : severity == 1 ? "warn" : "ok"; }
     }
 
