@@ -148,7 +148,7 @@ namespace GuardDesk {
                 SetFormMessage(activeEnvironmentMessage, "没有改动。", false);
                 return;
             }
-            if (!SaveOptions(next, "已更新分配与偏好", false)) return;
+            if (!SaveOptions(next, "已更新分配与偏好", false)) { SetFormMessage(activeEnvironmentMessage, "分配与偏好未保存。" + ioIssue, true); return; }
             // Refresh the newly formatted saved values so that later
             // normalisation is not mistaken for a user edit.
             environmentBaseline = next.Copy();

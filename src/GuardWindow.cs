@@ -342,13 +342,13 @@ namespace GuardDesk
                     installationNotes.Remove(clientId);
                     MessageBox.Show(this, messageText + "\nGuardDesk 将重新检查客户端状态。", title,
                         MessageBoxButton.OK, severity == "warn" ? MessageBoxImage.Warning : MessageBoxImage.Information);
-                    try { Scan("安装后复查"); RenderPage(); }
+                    try { Scan("安装后复查"); }
                     finally { Notify(title + "：" + messageText + " 已重新检查客户端状态。", severity); }
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception || ex is OverflowException || ex is NotSupportedException || ex is UnauthorizedAccessException || ex is ObjectDisposedException || ex is System.Security.SecurityException)
             { Notify(title + "安装没有完成。", "error"); MessageBox.Show(this, title + "安装没有完成。", title, MessageBoxButton.OK, MessageBoxImage.Warning); }
-            finally { installingClient = null; RenderPage(); }
+            finally { installingClient = null; if (page == 2) RefreshEnvironmentReport(); }
         }
 
         // 安装结果记入事件；开启提醒时再弹出托盘通知，图标按严重度。

@@ -59,7 +59,9 @@ namespace GuardDesk
             Profiles profiles = ReadProfiles();
             HashSet<string> processes = ProcessNames();
             var environment = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var scope in new[] { EnvironmentVariableTarget.User, EnvironmentVariableTarget.Process })
+            // 常驻进程的环境停在登录时；Windows 上读取注册表里的当前值。
+            foreach (var scope in Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new[] { EnvironmentVariableTarget.Machine, EnvironmentVariableTarget.User } : new[] { EnvironmentVariableTarget.Process })
                 foreach (DictionaryEntry entry in Environment.GetEnvironmentVariables(scope))
                     environment[(string)entry.Key] = entry.Value as string;
             var settings = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -93,7 +95,12 @@ namespace GuardDesk
             Add(rows, "sys.location.apps", () => BrowserLocation.Check(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), WindowsLocation()));
             Add(rows, "telemetry.blocked", TelemetryRules);
-            Add(rows, "gallebex.envlocks", () => Switches(environment.Concat(settings)));
+            Add(rows, "gallebex.envlocks", () =>
+            {
+                CheckResult row = Switches(environment.Concat(settings));
+                if (settingsUnreadable && row.State == "warn") { row.State = "unknown"; row.UnknownReason = "部分文件未能读取"; }
+                return row;
+            });
             Add(rows, "telemetry.backlog", Backlog);
             Add(rows, "content.exposure", () =>
             {
@@ -272,12 +279,17 @@ namespace GuardDesk
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
                 rules = (Rules)new DataContractJsonSerializer(typeof(Rules)).ReadObject(stream);
             Rule[] items = rules == null || rules.Items == null ? new Rule[0] : rules.Items;
-            return TelemetryHosts.Where(host => items.Any(rule => rule != null && Rejects(rule, host))).ToList();
+            // 内核按顺序取第一条命中的规则。
+            return TelemetryHosts.Where(host =>
+            {
+                Rule first = items.FirstOrDefault(rule => rule != null && Matches(rule, host));
+                return first != null && first.Proxy != null && first.Proxy.StartsWith("REJECT", StringComparison.OrdinalIgnoreCase);
+            }).ToList();
         }
 
-        static bool Rejects(Rule rule, string host)
+        static bool Matches(Rule rule, string host)
         {
-            if (rule.Payload == null || rule.Proxy == null || !rule.Proxy.StartsWith("REJECT", StringComparison.OrdinalIgnoreCase)) return false;
+            if (rule.Payload == null) return false;
             string payload = rule.Payload.Trim().TrimStart('.').ToLowerInvariant();
             switch ((rule.Type ?? "").Replace("-", "").ToUpperInvariant())
             {

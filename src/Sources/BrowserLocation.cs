@@ -221,7 +221,7 @@ namespace GuardDesk {
             try {
                 if (!MetadataFiles.Exists(root, true)) return;
                 var profiles = Directory.EnumerateDirectories(root)
-                    .Where(path => firefox || Regex.IsMatch(Path.GetFileName(path), "^(Default|Profile \\d+|Guest Profile)$"))
+                    .Where(path => firefox ? File.Exists(Path.Combine(path, "prefs.js")) : Regex.IsMatch(Path.GetFileName(path), "^(Default|Profile \\d+|Guest Profile)$"))
                     .Take(33).ToList();
                 if (profiles.Count > 32) {
                     survey.Partial++;

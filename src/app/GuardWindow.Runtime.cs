@@ -89,6 +89,7 @@ namespace GuardDesk
             {
                 if (autoSetting != null && options.Automatic != candidate.Automatic) autoSetting.IsChecked = candidate.Automatic;
                 if (petSetting != null && options.PetVisible != candidate.PetVisible) petSetting.IsChecked = candidate.PetVisible;
+                if (gatewaySetting != null && options.GatewayMode != candidate.GatewayMode) gatewaySetting.IsChecked = candidate.GatewayMode;
             }
             options = candidate;
             ioIssue = "";

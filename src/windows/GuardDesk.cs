@@ -149,7 +149,7 @@ namespace GuardDesk
             if (reason != "自动巡检" || changes.Count > 0 || severityChanged)
             {
                 events.InsertRange(0, changes);
-                AddEvent(severityChanged ? GuardSeverity.Code(evaluation.Severity) : OverallState(), severityChanged ? evaluation.Headline : reason, string.Format("共 {0} 项，{1} 项异常，{2} 项注意，{3} 项待确认。", results.Count, results.Count(r => r.State == "bad"), results.Count(r => r.State == "warn"), results.Count(r => r.State == "unknown")));
+                AddEvent(OverallState(), severityChanged ? evaluation.Headline : reason, string.Format("共 {0} 项，{1} 项异常，{2} 项注意，{3} 项待确认。", results.Count, results.Count(r => r.State == "bad"), results.Count(r => r.State == "warn"), results.Count(r => r.State == "unknown")));
             }
             if (severityChanged && options.Notify)
                 ShowTrayMessage(0, evaluation.Headline + "。" + evaluation.Detail, evaluation.Severity == 2

@@ -77,6 +77,8 @@ namespace GuardDesk
                 + "{\"type\":\"Domain\",\"payload\":\"statsig.com\",\"proxy\":\"DIRECT\"},"
                 + "{\"type\":\"Domain\",\"payload\":\"tatsig.com\",\"proxy\":\"REJECT\"}]}"));
             Assert.Empty(LocalAudit.BlockedTelemetry("{\"rules\":null}"));
+            Assert.Empty(LocalAudit.BlockedTelemetry("{\"rules\":[{\"type\":\"DomainSuffix\",\"payload\":\"anthropic.com\",\"proxy\":\"US\"},"
+                + "{\"type\":\"Domain\",\"payload\":\"statsig.anthropic.com\",\"proxy\":\"REJECT\"}]}"));
         }
 
         [Fact]

@@ -76,6 +76,8 @@ namespace GuardDesk
                 Assert.All(rows, r => Assert.Equal(ChecklistData.Title(r), r.Name == "Gallebex TUN 接管" ? "Gallebex 的 TUN 接管" : r.Name));
                 Assert.Equal("ok", rows.Single(r => r.Id == "egress_default").State);
                 Assert.Equal("ok", rows.Single(r => r.Id == "sys.clock").State);
+                // Mono 上客户端设置文件不可读：遥测开关不能判为未开启。
+                Assert.Equal("unknown", rows.Single(r => r.Id == "gallebex.envlocks").State);
             }
         }
 

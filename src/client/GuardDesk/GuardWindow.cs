@@ -80,6 +80,7 @@ namespace GuardDesk
             CheckBox closeOnMismatch = FormToggle("连续两次实测出口不符时，请求关闭 Gallebex 桌面窗口", this.options.AutoCloseOnMismatch);
             autoSetting = automatic;
             petSetting = pet;
+            gatewaySetting = gateway;
             options.Children.Add(automatic);
             Gap(options, 6);
             TextBox interval = FormInput("检测间隔（秒）", this.options.Interval.ToString(CultureInfo.InvariantCulture), 4);

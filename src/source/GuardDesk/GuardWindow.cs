@@ -140,6 +140,7 @@ namespace GuardDesk
         TextBlock activeSettingsMessage;
         CheckBox autoSetting;
         CheckBox petSetting;
+        CheckBox gatewaySetting;
 
         void ResetPageBody()
         {
