@@ -151,8 +151,9 @@ namespace GuardDesk
             }
             double seconds = Math.Abs(skew.Value);
             row.State = seconds <= 10 ? "ok" : seconds <= 300 ? "warn" : "bad";
-            row.Value = "与探针服务器相差 " + skew.Value.ToString("+0.0;-0.0;0.0", CultureInfo.InvariantCulture) + " 秒";
-            row.Detail = row.Value + "。超过 10 秒需要留意，超过 5 分钟会影响证书校验与会话时间。";
+            // 结果值只取整秒：每轮抖动的小数位不算变化，不写事件。
+            row.Value = "与探针服务器相差 " + Math.Round(skew.Value).ToString("+0;-0;0", CultureInfo.InvariantCulture) + " 秒";
+            row.Detail = "与探针服务器相差 " + skew.Value.ToString("+0.0;-0.0;0.0", CultureInfo.InvariantCulture) + " 秒。超过 10 秒需要留意，超过 5 分钟会影响证书校验与会话时间。";
             return row;
         }
 

@@ -102,7 +102,7 @@ namespace GuardDesk {
       WatchNetworkChanges();
       // 每秒的状态节拍：缓存为空或新网络缺少路径证据时自动补查 Fake-IP。
       statusTick = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-      statusTick.Tick += (_, __) => { if (NeedsDnsSample(results, NetworkGeneration)) ResolveFakeIpFromStatus(NetworkGeneration); };
+      statusTick.Tick += (_, __) => { if (lastScanNetworkGeneration == NetworkGeneration && NeedsDnsSample(results, NetworkGeneration)) ResolveFakeIpFromStatus(NetworkGeneration); };
       statusTick.Start();
     }
 

@@ -49,6 +49,13 @@ namespace GuardDesk
         }
 
         [Fact]
+        public void ClockJitterKeepsTheResultValue()
+        {
+            Assert.Equal(NetworkAudit.Clock(0.04).Value, NetworkAudit.Clock(-0.26).Value);
+            Assert.Equal("与探针服务器相差 +42 秒", NetworkAudit.Clock(42.3).Value);
+        }
+
+        [Fact]
         public void ClockWithoutTimestampIsUnknown()
         {
             Assert.Equal("缺少时间戳", NetworkAudit.Clock(null).UnknownReason);
