@@ -95,12 +95,7 @@ namespace GuardDesk
             Add(rows, "sys.location.apps", () => BrowserLocation.Check(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), WindowsLocation()));
             Add(rows, "telemetry.blocked", TelemetryRules);
-            Add(rows, "gallebex.envlocks", () =>
-            {
-                CheckResult row = Switches(environment.Concat(settings));
-                if (settingsUnreadable && row.State == "warn") { row.State = "unknown"; row.UnknownReason = "部分文件未能读取"; }
-                return row;
-            });
+            Add(rows, "gallebex.envlocks", () => Switches(environment.Concat(settings), settingsUnreadable));
             Add(rows, "telemetry.backlog", Backlog);
             Add(rows, "content.exposure", () =>
             {
@@ -443,12 +438,13 @@ namespace GuardDesk
             return row;
         }
 
-        static CheckResult Switches(IEnumerable<KeyValuePair<string, string>> values)
+        static CheckResult Switches(IEnumerable<KeyValuePair<string, string>> values, bool unreadable)
         {
             var on = new HashSet<string>(values.Where(pair => pair.Value == "1" || "true".Equals(pair.Value, StringComparison.OrdinalIgnoreCase))
                 .Select(pair => pair.Key), StringComparer.OrdinalIgnoreCase);
             string[] missing = TelemetrySwitches.Where(name => !on.Contains(name)).ToArray();
-            CheckResult row = ChecklistData.Row("gallebex.envlocks", missing.Length == 0 ? "ok" : "warn");
+            CheckResult row = ChecklistData.Row("gallebex.envlocks", missing.Length == 0 ? "ok" : unreadable ? "unknown" : "warn");
+            if (row.State == "unknown") row.UnknownReason = "部分文件未能读取";
             row.Value = "已开启 " + (TelemetrySwitches.Length - missing.Length) + "/" + TelemetrySwitches.Length + " 个遥测开关";
             row.Detail = row.Value + "。未开启：" + (missing.Length == 0 ? "无" : string.Join("、", missing)) + "。来源为环境变量与客户端设置。";
             return row;
