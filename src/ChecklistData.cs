@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing;
 using System.Linq;
-using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 
 namespace GuardDesk {
     internal static class ChecklistData {

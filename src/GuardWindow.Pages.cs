@@ -1,23 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Pipes;
-using System.IO.Ports;
 using System.Linq;
-using System.Management;
-using System.Media;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using System.Windows.Threading;
 
 namespace GuardDesk
 {

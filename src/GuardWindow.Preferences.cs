@@ -2,18 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media.Imaging;
-using WinForms = System.Windows.Forms;
-using Media = System.Windows.Media;
 
 namespace GuardDesk {
     internal sealed partial class GuardWindow: Window, IMembershipGuard, IDisposable {

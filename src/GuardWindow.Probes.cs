@@ -1,15 +1,10 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using System.Management;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Media.Effects;
-using WinForms = System.Windows.Forms;
 
 namespace GuardDesk {
     internal sealed partial class GuardWindow : Window, IMembershipGuard, IDisposable

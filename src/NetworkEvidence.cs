@@ -10,14 +10,11 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Runtime.Serialization.Json;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
-using System.Windows;
-using System.Windows.Forms;
 
 namespace GuardDesk
 {

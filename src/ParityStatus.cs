@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using System.Windows;
 
 namespace GuardDesk
 {

@@ -1,26 +1,10 @@
 using System;
-using System.Data;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Runtime.Serialization.Json;
-using System.Security.Principal;
-using System.Management;
-using System.Reflection.Emit;
-using System.Security;
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Markup;
 using WpfMedia = System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
-using System.Windows.Interop;
-using System.Xml.Serialization;
-using WinForms = System.Windows.Forms;
 
 namespace GuardDesk
 {
