@@ -68,7 +68,7 @@ namespace GuardDesk {
         }
 
         private static int Permission(OriginalEnvironment.Reader r) {
-            if (r.Next() == 123) {
+            if (r.Next() == '{') {
                 var approximate = -1; var precise = -1;
                 Fields(r, k => {
                     if (k == "approximate") approximate = r.Integer();
@@ -197,12 +197,10 @@ namespace GuardDesk {
                         foreach (var name in firefox ? new[] { "Allow", "Block" } : new[] {
                             "GeolocationAllowedForUrls", "PreciseGeolocationAllowedForUrls",
                             "ApproximateGeolocationAllowedForUrls", "GeolocationBlockedForUrls" }) {
-                            Func<string, bool> valid = null;
                             using (var list = policies.OpenSubKey(name)) {
                                 if (list == null) continue;
                                 var entries = list.GetValueNames();
-                                if (valid == null) valid = n => Regex.IsMatch(n, "^[1-9]\\d*$") && !string.IsNullOrWhiteSpace(list.GetValue(n) as string);
-                                int count = entries.Count(valid);
+                                int count = entries.Count(n => Regex.IsMatch(n, "^[1-9]\\d*$") && !string.IsNullOrWhiteSpace(list.GetValue(n) as string));
                                 if (name.Contains("Block")) policy.Block += count; else policy.Allow += count;
                             }
                         }

@@ -208,13 +208,13 @@ namespace GuardDesk {
               if (v4!=null) label="接口 #"+v4.Index;
             } catch (NetworkInformationException) {}
             int number=0;
-            var adapterResolvers=addresses.Select(ip2 => new Resolver{
-              Address=ip2,
+            var adapterResolvers=addresses.Select(server => new Resolver{
+              Address=server,
               Label=label+" · IPv"+(isIpv6?"6":"4")+" DNS "+(++number)
             }).ToList();
             if (adapterResolvers.Count==0) continue;
-            string query=ReadInterface(adapter.Id,isIpv6,adapterResolvers);
-            if (query!=null) foreach (var resolver in adapterResolvers) resolver.InterfaceError=query;
+            string interfaceError=ReadInterface(adapter.Id,isIpv6,adapterResolvers);
+            if (interfaceError!=null) foreach (var resolver in adapterResolvers) resolver.InterfaceError=interfaceError;
             resolvers.AddRange(adapterResolvers);
           }
         } catch (NetworkInformationException) {

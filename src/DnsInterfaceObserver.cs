@@ -260,8 +260,7 @@ namespace GuardDesk
                 GCHandle pinned = GCHandle.Alloc(program, GCHandleType.Pinned);
                 try
                 {
-                    uint count = (uint)program.Length;
-                    var filter = new Filter { Count = count, Instructions = pinned.AddrOfPinnedObject() };
+                    var filter = new Filter { Count = (uint)program.Length, Instructions = pinned.AddrOfPinnedObject() };
                     return api.SetFilter(handle, ref filter) != 0
                         && api.Buffer(handle, BufferBytes) != 0
                         && api.MinCopy(handle, 1) != 0
@@ -283,7 +282,7 @@ namespace GuardDesk
                 try
                 {
                     bytes = Marshal.AllocHGlobal(BufferBytes);
-                    api.Init(packet, bytes, 32768u);
+                    api.Init(packet, bytes, (uint)BufferBytes);
                     if (api.Receive(handle, packet, 1) == 0 || !NoDrops()) return false;
                     int lengthOffset = IntPtr.Size * 2 + Marshal.SizeOf(typeof(System.Threading.NativeOverlapped)) + 4;
                     int used = Marshal.ReadInt32(packet, lengthOffset);

@@ -52,26 +52,26 @@ namespace GuardDesk
         void RefreshOneClickEnvironmentControls()
         {
             if (page != 2 || oneClickEnvironmentButton == null) return;
-            bool one_click_public = options.PublicIp;
+            bool publicIp = options.PublicIp;
             string scope = "读取 Windows 时区和区域格式。公网配置会向 Cloudflare 实测默认出口 IP 和地区，Cloudflare 可看到来源 IP。";
-            if (!one_click_public) scope += options.AutoCloseOnMismatch ? "已设置异常时自动关闭 Gallebex，此次仅作实测，持续公网检查保持关闭。" : "默认出口验证通过后开启公网检查。未测得出口时，仅保存可用的本机基准。";
+            if (!publicIp) scope += options.AutoCloseOnMismatch ? "已设置异常时自动关闭 Gallebex，此次仅作实测，持续公网检查保持关闭。" : "默认出口验证通过后开启公网检查。未测得出口时，仅保存可用的本机基准。";
             scope += "自动巡检开启时，Gallebex、Anthropic、Cloudflare 和 ipify 可看到后续请求的来源 IP。自动巡检可通过 Windows DNS 查询 gallebex.ai 和 api.anthropic.com，补查缓存并核对接收网卡。有可用的本机 Npcap 时，仅在解析期间核对这两个域名的 DNS 报文头和问句。";
-            if (!one_click_public) scope += "\n「仅配置本机」只保存本地读数。";
+            if (!publicIp) scope += "\n「仅配置本机」只保存本地读数。";
             scope += "已有规则和手工草稿会保留。";
             oneClickEnvironmentScope.Text = scope;
             oneClickEnvironmentButton.IsEnabled = !oneClickEnvironmentBusy && pendingPin == null;
             oneClickEnablePublicButton.IsEnabled = oneClickEnvironmentButton.IsEnabled;
             {
-                oneClickEnablePublicButton.Visibility = one_click_public ? Visibility.Collapsed : Visibility.Visible;
-                oneClickEnablePublicButton.Content = !one_click_public && options.AutoCloseOnMismatch ? "一键配置并单次检测出口" : "一键配置并启用公网巡检";
+                oneClickEnablePublicButton.Visibility = publicIp ? Visibility.Collapsed : Visibility.Visible;
+                oneClickEnablePublicButton.Content = !publicIp && options.AutoCloseOnMismatch ? "一键配置并单次检测出口" : "一键配置并启用公网巡检";
             }
-            oneClickEnvironmentButton.Content = one_click_public
+            oneClickEnvironmentButton.Content = publicIp
                 ? (oneClickEnvironmentBusy ? "正在读取并配置…" : "一键读取并配置")
                 : "仅配置本机";
-            Paint(oneClickEnvironmentButton, Control.BackgroundProperty, one_click_public ? "Ink" : "Surface");
-            Paint(oneClickEnvironmentButton, Control.BorderBrushProperty, one_click_public ? "Ink" : "Line");
-            Paint(oneClickEnvironmentButton, Control.ForegroundProperty, one_click_public ? "Surface" : "Ink");
-            AutomationProperties.SetHelpText(oneClickEnvironmentButton, one_click_public ? scope : "读取并保存 Windows 时区和区域格式。本次不会发起公网请求。");
+            Paint(oneClickEnvironmentButton, Control.BackgroundProperty, publicIp ? "Ink" : "Surface");
+            Paint(oneClickEnvironmentButton, Control.BorderBrushProperty, publicIp ? "Ink" : "Line");
+            Paint(oneClickEnvironmentButton, Control.ForegroundProperty, publicIp ? "Surface" : "Ink");
+            AutomationProperties.SetHelpText(oneClickEnvironmentButton, publicIp ? scope : "读取并保存 Windows 时区和区域格式。本次不会发起公网请求。");
             AutomationProperties.SetHelpText(oneClickEnablePublicButton, scope);
             if (String.IsNullOrEmpty(oneClickEnvironmentMessage)) oneClickEnvironmentFeedback.Visibility = Visibility.Collapsed;
             else
@@ -200,13 +200,13 @@ namespace GuardDesk
             if (environmentReadings == null || clientReadings == null) return;
             environmentReadings.Children.Clear();
             var egress = EnvironmentExitReading();
-            var ip_text = CurrentExit(egress);
-            var ip_state = egress == null ? "unknown" : (egress.AddressState ?? "unknown");
-            AddObserved("实际出口 IP", egress, ip_text, ip_state, NetworkAudit.ComparisonLabel("IP ", ip_state, ip_text.Length > 0));
-            var country = egress == null ? "" : (egress.Country ?? ""); string country_text = country;
-            if (country.Length == 2) try { country_text = new RegionInfo(country).DisplayName + " (" + country + ")"; } catch (ArgumentException) { }
-            var country_state = egress == null ? "unknown" : (egress.CountryState ?? "unknown");
-            AddObserved("国家 / 地区", egress, country_text, country_state, NetworkAudit.ComparisonLabel("地区", country_state, ip_text.Length > 0));
+            var ipText = CurrentExit(egress);
+            var ipState = egress == null ? "unknown" : (egress.AddressState ?? "unknown");
+            AddObserved("实际出口 IP", egress, ipText, ipState, NetworkAudit.ComparisonLabel("IP ", ipState, ipText.Length > 0));
+            var country = egress == null ? "" : (egress.Country ?? ""); string countryText = country;
+            if (country.Length == 2) try { countryText = new RegionInfo(country).DisplayName + " (" + country + ")"; } catch (ArgumentException) { }
+            var countryState = egress == null ? "unknown" : (egress.CountryState ?? "unknown");
+            AddObserved("国家 / 地区", egress, countryText, countryState, NetworkAudit.ComparisonLabel("地区", countryState, ipText.Length > 0));
             environmentReadings.Children.Add(Label("出口 IP 和地区的探针 · " + NetworkAudit.DefaultExitHost, 12, "Muted"));
             {
                 var proxy = Observation("proxy.core");
@@ -233,7 +233,7 @@ namespace GuardDesk
                 row.ColumnDefinitions.Add(new ColumnDefinition()); row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             Place(row, Label(name, 13, "Ink", true), 0, 0);
             // No silent truncation: the full observed value stays available (and is still masked).
-            var value_label = Description(MaskAddress(text)); value_label.Margin = new Thickness(0, 0, 9, 0); Place(row, value_label, 1, 0);
+            var valueLabel = Description(MaskAddress(text)); valueLabel.Margin = new Thickness(0, 0, 9, 0); Place(row, valueLabel, 1, 0);
             if (data != null || statusText != null)
             {
                 string state = displayState ?? (data == null ? "unknown" : data.State);
@@ -318,10 +318,10 @@ namespace GuardDesk
             installingClient = clientId; RenderPage();
             try
             {
-                bool session_zero;
-                using (var me = WindowsIdentity.GetCurrent())
-                { session_zero = me != null && me.IsSystem; }
-                if (session_zero)
+                bool sessionZero;
+                using (var identity = WindowsIdentity.GetCurrent())
+                { sessionZero = identity != null && identity.IsSystem; }
+                if (sessionZero)
                     throw new InvalidOperationException("Windows 桌面尚未就绪，已取消安装。请在当前登录会话中重试。");
                 using (var process = new Process { StartInfo = ClientInstallCommand(clientId), EnableRaisingEvents = true })
                 {

@@ -117,7 +117,6 @@ namespace GuardDesk
         long lastNetworkChangeGeneration, displayedNetworkChange;
         long lastNetworkChangeTicks;
         bool watchingAddresses, watchingAvailability, networkWatchStopped;
-        Action ee;
 
         CancellationTokenSource pendingOneClick;
         long oneClickGeneration;

@@ -237,7 +237,7 @@ namespace GuardDesk {
                 && !token.IsCancellationRequested;
         }
 
-        private event Action FakeIpChanged { add { var handler = ee; Action invoked; do { invoked = handler; handler = Interlocked.CompareExchange(ref ee, invoked + value, invoked); } while (handler != invoked); } remove { var handler = ee; Action invoked; do { invoked = handler; handler = Interlocked.CompareExchange(ref ee, invoked - value, invoked); } while (handler != invoked); } }
+        private event Action FakeIpChanged;
 
         private IList<CheckResult> WithManualFakeIp(IList<CheckResult> source) {
             if (fakeIpResult == null || !options.PublicIp || fakeIpGeneration != NetworkGeneration) return source;
@@ -285,7 +285,7 @@ namespace GuardDesk {
         }
 
         private void NotifyFakeIp() {
-            Action visible = ee;
+            Action visible = FakeIpChanged;
             if (!exiting && !disposed && visible != null) visible();
         }
 

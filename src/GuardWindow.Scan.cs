@@ -29,14 +29,14 @@ namespace GuardDesk
             runningScanGeneration = scanGeneration;
             int startedEnvironmentRevision = environmentRevision;
             bool superseded;
-            List<CheckResult> checked_;
+            List<CheckResult> scanned;
             try
             {
-                checked_ = await scanRunner(config, cancellation.Token);
+                scanned = await scanRunner(config, cancellation.Token);
             }
             catch (Exception error)
             {
-                checked_ = new List<CheckResult> { new CheckResult { Id = "system.scan", Group = "其他", Name = "本机巡检", State = "unknown", UnknownReason = "巡检失败", Detail = "本轮检查未完成（" + error.GetBaseException().GetType().Name + "）。可以重新检查。" } };
+                scanned = new List<CheckResult> { new CheckResult { Id = "system.scan", Group = "其他", Name = "本机巡检", State = "unknown", UnknownReason = "巡检失败", Detail = "本轮检查未完成（" + error.GetBaseException().GetType().Name + "）。可以重新检查。" } };
             }
             finally
             {
@@ -66,8 +66,8 @@ namespace GuardDesk
             }
             var oldById = results.ToDictionary(r => r.Id);
             GuardSnapshot before = GuardView();
-            bool oldDnsCheckpointCurrent = NeedsDnsSample(checked_, scanGeneration);
-            if (!WithCurrentNetwork(scanGeneration, () => { lastScan = DateTime.Now; results = checked_; lastScanNetworkGeneration = scanGeneration; return true; }))
+            bool needsDnsSample = NeedsDnsSample(scanned, scanGeneration);
+            if (!WithCurrentNetwork(scanGeneration, () => { lastScan = DateTime.Now; results = scanned; lastScanNetworkGeneration = scanGeneration; return true; }))
             {
                 Schedule();
                 RefreshStatus();
@@ -107,7 +107,7 @@ namespace GuardDesk
             RefreshStatus();
             if (pet != null) pet.SetPresentation(evaluation.Severity, evaluation.Headline + "。" + evaluation.Detail, MaskAddress(CurrentExit(Observation("egress_default"))));
             if (page == 0 || page == 1 || page == 3) RenderPage();
-            if (oldDnsCheckpointCurrent) ResolveFakeIpFromStatus(scanGeneration);
+            if (needsDnsSample) ResolveFakeIpFromStatus(scanGeneration);
         }
 
         async System.Threading.Tasks.Task ConfigureCurrentEnvironment(bool enablePublicChecks)
@@ -125,14 +125,13 @@ namespace GuardDesk
             string[] formAtStartValues = formAtStart == null ? null : OneClickDraft(formAtStart);
             var baselineAtStart = environmentBaseline;
             long generation = NetworkGeneration;
-            Func<OneClickReadings> probe = null;
             var cancellation = new System.Threading.CancellationTokenSource();
             pendingOneClick = cancellation;
             oneClickGeneration = generation;
             try
             {
                 ShowOneClickEnvironment(retryAtHome ? "正在重试当前网络的默认出口…" : probeConfig.PublicIp ? "正在读取本机环境并复测默认出口…" : "正在读取本机时区和区域格式…", false, true);
-                var readings = await System.Threading.Tasks.Task.Run(probe ?? (probe = () => ReadOneClickEnvironment(probeConfig, cancellation.Token, retryAtHome)), cancellation.Token);
+                var readings = await System.Threading.Tasks.Task.Run(() => ReadOneClickEnvironment(probeConfig, cancellation.Token, retryAtHome), cancellation.Token);
                 cancellation.Token.ThrowIfCancellationRequested();
                 if (page != originPage || (formAtStart != null && !ReferenceEquals(formAtStart, environmentForm)) || generation != NetworkGeneration || !CanUseGuard) throw new OperationCanceledException();
                 if (!ReferenceEquals(start, options) || (formAtStart != null && !formAtStartValues.SequenceEqual(OneClickDraft(formAtStart))))
@@ -142,27 +141,27 @@ namespace GuardDesk
                 }
                 var candidate = start.Copy();
                 var details = new List<string>();
-                bool approveReadOnlyRestore = false;
-                bool configuredLocal = false;
-                bool localFormatsMatchOpen = false;
+                bool incomplete = false;
+                bool exitDraft = false;
+                bool exitFieldsUnedited = false;
                 if (formAtStart != null)
                 {
                     string utcValue = readings.Zone == null ? null : ObservedOffset(readings.Zone.Value);
                     string langValue = readings.Locale.Value ?? "";
                     if (!Regex.IsMatch(langValue, @"^[A-Za-z]{2,8}(?:-[A-Za-z0-9]{1,8})*$")) langValue = null;
-                    candidate.ExpectedUtc = ConfigureLocalField("时区", start.ExpectedUtc, utcValue, formAtStartValues[2] != (baselineAtStart.ExpectedUtc ?? ""), readings.Zone, details, ref approveReadOnlyRestore);
-                    candidate.LanguagePrefix = ConfigureLocalField("区域格式", start.LanguagePrefix, langValue, formAtStartValues[3] != (baselineAtStart.LanguagePrefix ?? ""), readings.Locale, details, ref approveReadOnlyRestore);
-                    localFormatsMatchOpen = formAtStartValues[0] == Allocations(baselineAtStart).Replace("\r\n", "\n") && formAtStartValues[1] == (baselineAtStart.AllowedCountries ?? "");
-                    configuredLocal = !localFormatsMatchOpen;
+                    candidate.ExpectedUtc = ConfigureLocalField("时区", start.ExpectedUtc, utcValue, formAtStartValues[2] != (baselineAtStart.ExpectedUtc ?? ""), readings.Zone, details, ref incomplete);
+                    candidate.LanguagePrefix = ConfigureLocalField("区域格式", start.LanguagePrefix, langValue, formAtStartValues[3] != (baselineAtStart.LanguagePrefix ?? ""), readings.Locale, details, ref incomplete);
+                    exitFieldsUnedited = formAtStartValues[0] == Allocations(baselineAtStart).Replace("\r\n", "\n") && formAtStartValues[1] == (baselineAtStart.AllowedCountries ?? "");
+                    exitDraft = !exitFieldsUnedited;
                 }
-                bool measured = ConfigurePublicFields(candidate, readings, probeConfig.PublicIp, configuredLocal, details, ref approveReadOnlyRestore, out bool publicAvailable, out bool publicCloudProvider);
-                candidate.PublicSetupPending = includePublic && !start.AutoCloseOnMismatch && !publicAvailable && (publicCloudProvider || start.PublicSetupPending);
+                bool measured = ConfigurePublicFields(candidate, readings, probeConfig.PublicIp, exitDraft, details, ref incomplete, out bool publicAccepted, out bool noExitReading);
+                candidate.PublicSetupPending = includePublic && !start.AutoCloseOnMismatch && !publicAccepted && (noExitReading || start.PublicSetupPending);
                 if (includePublic)
                 {
-                    if (!publicAvailable) details.Add("持续公网检测仍关闭。");
+                    if (!publicAccepted) details.Add("持续公网检测仍关闭。");
                     else if (start.AutoCloseOnMismatch)
                     {
-                        approveReadOnlyRestore = true;
+                        incomplete = true;
                         details.Add("已有自动关闭 Gallebex 的设置。持续公网检测仍关闭，可在设置中核对后开启。");
                     }
                     else
@@ -203,10 +202,10 @@ namespace GuardDesk
                     environmentBaseline = candidate.Copy();
                     RefreshEnvironmentReport();
                 }
-                string message = approveReadOnlyRestore ? (changed ? "已保存可验证的配置，仍有项目待确认。" : "已读取环境，现有配置已保留。") :
+                string message = incomplete ? (changed ? "已保存可验证的配置，仍有项目待确认。" : "已读取环境，现有配置已保留。") :
                     !probeConfig.PublicIp ? (changed ? "本机配置已保存。" : "已验证现有本机配置，无需重复保存。") :
                     (changed ? "环境配置已保存。" : "已验证现有配置，无需重复保存。");
-                ShowOneClickEnvironment(message + "\n" + string.Join("\n", details), approveReadOnlyRestore, false, measured ? measuredGeneration : (long?)null);
+                ShowOneClickEnvironment(message + "\n" + string.Join("\n", details), incomplete, false, measured ? measuredGeneration : (long?)null);
             }
             catch (OperationCanceledException) { if (!disposed && !exiting) ShowOneClickEnvironment("网络、巡检状态或页面已变化，本次配置已取消。", true, false); }
             catch (Exception error) { if (error is OutOfMemoryException || error is AccessViolationException || error is StackOverflowException) throw; if (!disposed && !exiting) ShowOneClickEnvironment("一键配置未完成（" + error.GetBaseException().GetType().Name + "）。", true, false); }

@@ -152,8 +152,8 @@ namespace GuardDesk
             gallebex.Children.Add(ButtonOf("关闭 Gallebex 桌面窗口…", OfferCloseGallebex));
             body.Children.Add(Card(gallebex));
             Section("版本");
-            AssemblyName an = typeof(GuardWindow).Assembly.GetName();
-            body.Children.Add(Card(Label("Gallebex 环境守护 · 本地版   " + an.Version.ToString(3), 14, "Ink", true)));
+            AssemblyName assembly = typeof(GuardWindow).Assembly.GetName();
+            body.Children.Add(Card(Label("Gallebex 环境守护 · 本地版   " + assembly.Version.ToString(3), 14, "Ink", true)));
         }
 
         private void OnAutoScanTick(object sender, EventArgs e)

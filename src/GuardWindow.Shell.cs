@@ -192,11 +192,11 @@ namespace GuardDesk {
       var bottom = Stack(); DockPanel.SetDock(bottom, Dock.Bottom); sidebar.Children.Add(bottom);
       var top = Stack(); sidebar.Children.Add(top);
       for (int i = 0; i < titles.Length; i++) {
-        if (i == 5 && !membershipManaged) continue;
+        if (i == SubscriptionPage && !membershipManaged) continue;
         int index = i;
         Button item = NavigationButton(titles[i], icons[i],
           () => Navigate(index), out TextBlock glyph, out TextBlock caption);
-        item.TabIndex = membershipManaged && i >= 4 ? (i == 5 ? 4 : 5) : i;
+        item.TabIndex = membershipManaged && i >= 4 ? (i == SubscriptionPage ? 4 : 5) : i;
         navCaptions.Add(caption);
         nav.Add(item); (i == 4 ? bottom : top).Children.Add(item);
       }
@@ -334,10 +334,10 @@ namespace GuardDesk {
     void RenderPage() {
       if (membershipManaged && !PagesAvailable) page = 5;
       pageTitle.Text = titles[page]; pageSubtitle.Text = subtitles[page];
-      pageSubtitle.Visibility = page == 5 ? Visibility.Collapsed : Visibility.Visible;
+      pageSubtitle.Visibility = page == SubscriptionPage ? Visibility.Collapsed : Visibility.Visible;
       pageHeader.Visibility = page == 0 && !membershipPreview ?
         Visibility.Collapsed : Visibility.Visible;
-      scanButton.Visibility = page == 5 || membershipPreview ? Visibility.Collapsed : Visibility.Visible;
+      scanButton.Visibility = page == SubscriptionPage || membershipPreview ? Visibility.Collapsed : Visibility.Visible;
       body.Margin = new Thickness(20, page == 0 ? 18 : 0, 20, 16);
       for (int i = 0; i < nav.Count; i++) {
         nav[i].IsEnabled = i == 5 || PagesAvailable;
@@ -345,9 +345,9 @@ namespace GuardDesk {
         Paint(nav[i], Control.BorderBrushProperty, i == page ? "Accent" : "Sidebar");
         Paint(nav[i], Control.ForegroundProperty, i == page ? "Accent" : "Subtle");
       }
-      if (page == 5 && membershipPage != null && membershipPage.Parent == body) return;
+      if (page == SubscriptionPage && membershipPage != null && membershipPage.Parent == body) return;
       ResetPageBody();
-      if (page == 5) {
+      if (page == SubscriptionPage) {
         if (membershipPage != null) body.Children.Add(membershipPage);
         return;
       }

@@ -29,7 +29,7 @@ namespace GuardDesk
             }
             try
             {
-                FileAttributes attributes = (FileAttributes)0;
+                FileAttributes attributes = 0;
                 foreach (string item in chain)
                 {
                     attributes = File.GetAttributes(item);

@@ -154,7 +154,7 @@ namespace GuardDesk
                     }
                 }
             }
-            catch (Exception item) { if (item is EventLogException || item is UnauthorizedAccessException || item is SecurityException || item is IOException) failure = "Windows DNS 客户端操作日志不可读"; else throw; }
+            catch (Exception error) { if (error is EventLogException || error is UnauthorizedAccessException || error is SecurityException || error is IOException) failure = "Windows DNS 客户端操作日志不可读"; else throw; }
             return DnsRow("unknown", failure, failure + "。" + adapterInfo + "。公网巡检可使用同次域名解析的响应来源；也可在 DNS Fake-IP 行点「解析一次」。", null);
         }
         internal static CheckResult CombineDns(CheckResult observed, CheckResult sample)
@@ -289,7 +289,7 @@ namespace GuardDesk
                     }
                 }
             }
-            catch (Exception item) { if (item is IOException || item is TimeoutException || item is OperationCanceledException || item is UnauthorizedAccessException || item is SecurityException || item is InvalidOperationException || item is Win32Exception || item is ArgumentException) { status = "本机内核接口当前不可读"; return null; } throw; }
+            catch (Exception error) { if (error is IOException || error is TimeoutException || error is OperationCanceledException || error is UnauthorizedAccessException || error is SecurityException || error is InvalidOperationException || error is Win32Exception || error is ArgumentException) { status = "本机内核接口当前不可读"; return null; } throw; }
         }
     }
 }

@@ -11,12 +11,12 @@ namespace GuardDesk
         [STAThread]
         public static void Main(string[] args)
         {
-            var openWindow = Array.Exists(args, delegate(string a) { return a == "--tray"; });
+            var trayStart = Array.Exists(args, delegate(string a) { return a == "--tray"; });
 
             bool newApp;
             string userSid = WindowsIdentity.GetCurrent().User.Value;
             string appKey = @"Local\GallebexGuardDesk.Local.v1." + userSid;
-            var application = new Mutex(true, appKey, out newApp);
+            var instance = new Mutex(true, appKey, out newApp);
 
             try
             {
@@ -26,7 +26,7 @@ namespace GuardDesk
                 {
                     if (!newApp)
                     {
-                        if (!openWindow)
+                        if (!trayStart)
                         {
                             if (openCreated)
                                 MessageBox.Show("旧版本环境守护正在运行。请先从其托盘菜单退出，再打开会员版。",
@@ -45,10 +45,9 @@ namespace GuardDesk
                         var factory = new Func<IMembershipGuard>(
                             () => new GuardWindow(new LocalStore(localDataRoot), null, null, true, false));
                         using (var membership = new MembershipSession(app, new MembershipClient(),
-                            factory, openWindow, null, null, null))
+                            factory, trayStart, null, null, null))
                         {
-                            var wait = open;
-                            var registration = ThreadPool.RegisterWaitForSingleObject(wait,
+                            var registration = ThreadPool.RegisterWaitForSingleObject(open,
                                 delegate
                                 {
                                     if (!app.Dispatcher.HasShutdownStarted)
@@ -68,10 +67,10 @@ namespace GuardDesk
                             "Gallebex 环境守护", MessageBoxButton.OK, MessageBoxImage.Error);
                         Environment.ExitCode = 1;
                     }
-                    finally { application.ReleaseMutex(); }
+                    finally { instance.ReleaseMutex(); }
                 }
             }
-            finally { application.Dispose(); }
+            finally { instance.Dispose(); }
         }
     }
 }

@@ -51,9 +51,9 @@ namespace GuardDesk
             {
                 String sessions = Path.Combine(root, "sessions");
                 if (!MetadataFiles.Exists(sessions, true)) return result;
-                String[] safeView = Directory.EnumerateFiles(sessions, "*.json").Take(257).ToArray();
-                if (safeView.Length > 256) result.Unverified += 1;
-                foreach (String file in safeView.Take(256))
+                String[] files = Directory.EnumerateFiles(sessions, "*.json").Take(257).ToArray();
+                if (files.Length > 256) result.Unverified += 1;
+                foreach (String file in files.Take(256))
                 {
                     Int32 pid;
                     if (!Int32.TryParse(Path.GetFileNameWithoutExtension(file), NumberStyles.None, CultureInfo.InvariantCulture, out pid)
@@ -130,8 +130,8 @@ namespace GuardDesk
                         }
                         else if (remote)
                         {
-                            Match item = Regex.Match(line, @"^(?:pushurl|url)\s*=\s*(.+)$", RegexOptions.IgnoreCase);
-                            if (item.Success && RegionalHost(item.Groups[1].Value.Trim().Trim('"'))) return true;
+                            Match url = Regex.Match(line, @"^(?:pushurl|url)\s*=\s*(.+)$", RegexOptions.IgnoreCase);
+                            if (url.Success && RegionalHost(url.Groups[1].Value.Trim().Trim('"'))) return true;
                         }
                     }
                 }
