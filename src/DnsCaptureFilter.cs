@@ -91,10 +91,10 @@ namespace GuardDesk
             string name = spelling.ToString();
             int host = Array.FindIndex(Hosts, h => h.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (host < 0) return null;
-            string a = new IPAddress(source).ToString(), z = new IPAddress(target).ToString();
+            string sourceAddress = new IPAddress(source).ToString(), targetAddress = new IPAddress(target).ToString();
             return new Packet
             {
-                Client = reply ? z : a, Server = reply ? a : z, Port = reply ? to : from,
+                Client = reply ? targetAddress : sourceAddress, Server = reply ? sourceAddress : targetAddress, Port = reply ? to : from,
                 Id = Word(frame, dns), Reply = reply, Host = host, Spelling = name, IPv6 = version == 6
             };
         }

@@ -196,14 +196,14 @@ namespace GuardDesk {
             x.OperationalStatus==OperationalStatus.Up && x.NetworkInterfaceType!=NetworkInterfaceType.Loopback)) {
           active++;
         try {
-          var ip=adapter.GetIPProperties();
-          foreach (var group in ip.DnsAddresses.Cast<IPAddress>().GroupBy(x => x.AddressFamily)) {
+          var properties=adapter.GetIPProperties();
+          foreach (var group in properties.DnsAddresses.Cast<IPAddress>().GroupBy(x => x.AddressFamily)) {
             bool isIpv6=group.Key==AddressFamily.InterNetworkV6;
             var addresses=group.Select(AddressKey).Distinct()
               .Except(new[]{"0.0.0.0","::","fec0:0:0:ffff::1","fec0:0:0:ffff::2","fec0:0:0:ffff::3"});
             string label=adapter.Name;
             try {
-              var v6=isIpv6?ip.GetIPv6Properties():null;var v4=isIpv6?null:ip.GetIPv4Properties();
+              var v6=isIpv6?properties.GetIPv6Properties():null;var v4=isIpv6?null:properties.GetIPv4Properties();
               if (v6!=null) label="接口 #"+v6.Index;
               if (v4!=null) label="接口 #"+v4.Index;
             } catch (NetworkInformationException) {}
@@ -264,18 +264,18 @@ namespace GuardDesk {
       }
       if (catalogError!=null) detail.Add(catalogError);
       detail.AddRange(errors);
-      string address;
+      string summary;
       if (resolvers.Count==0) {
-        address=errors.Count>0?"网卡 DNS 地址读取失败":active==0?"无活动网卡":"活动网卡无 DNS 地址";
-        detail.Add(address);
+        summary=errors.Count>0?"网卡 DNS 地址读取失败":active==0?"无活动网卡":"活动网卡无 DNS 地址";
+        detail.Add(summary);
       } else {
-        address=resolvers.Count+" 个网卡 DNS · "+(
+        summary=resolvers.Count+" 个网卡 DNS · "+(
           modes.Distinct().Count()==1?modes[0]:"混合配置，展开查看");
-        if (uncertain) address+=" · 部分信息未取得";
+        if (uncertain) summary+=" · 部分信息未取得";
       }
       policy.State=known?"info":"unknown";
-      policy.UnknownReason=known?null:resolvers.Count==0?address:"配置读取受限";
-      policy.Value=(policyText.StartsWith("组策略",StringComparison.Ordinal)?policyText+" · ":"")+address;
+      policy.UnknownReason=known?null:resolvers.Count==0?summary:"配置读取受限";
+      policy.Value=(policyText.StartsWith("组策略",StringComparison.Ordinal)?policyText+" · ":"")+summary;
       policy.Detail=string.Join("。\n",detail)+"。";
       policy.Advice="此项核对 Windows DNS 客户端配置。应用和网关可以单独解析，实际请求是否加密需另行观测。";
       return policy;

@@ -21,9 +21,9 @@ namespace GuardDesk {
   }finally{if(free&&records!=IntPtr.Zero)DnsRecordListFree(records,1);}}
   internal static FakeIpAnswer Cached(string host){IntPtr records;int code=DnsQuery(host,1,16,IntPtr.Zero,out records,IntPtr.Zero);return Read(code,records);}
   internal static FakeIpAnswer Resolve(string host,CancellationToken token){
-   var probe=ProbeSpelling(host);
-   var answer=ResolveWithFallback(probe,token,NetworkEvidenceRawDns.Resolve,Query);
-   answer.QuerySpelling=probe;
+   var spelling=ProbeSpelling(host);
+   var answer=ResolveWithFallback(spelling,token,NetworkEvidenceRawDns.Resolve,Query);
+   answer.QuerySpelling=spelling;
    return answer;
   }
   internal static string ProbeSpelling(string host){

@@ -285,8 +285,8 @@ namespace GuardDesk {
         }
 
         private void NotifyFakeIp() {
-            Action visible = FakeIpChanged;
-            if (!exiting && !disposed && visible != null) visible();
+            Action handler = FakeIpChanged;
+            if (!exiting && !disposed && handler != null) handler();
         }
 
         private void CancelOutdatedFakeIp(long generation) {

@@ -76,7 +76,7 @@ namespace GuardDesk
                 RefreshStatus();
                 return false;
             }
-            bool local = options.PublicIp != candidate.PublicIp ||
+            bool baselineChanged = options.PublicIp != candidate.PublicIp ||
                 options.ExpectedIp != candidate.ExpectedIp || options.ExpectedIps != candidate.ExpectedIps ||
                 options.AllowedCountries != candidate.AllowedCountries || options.ExpectedUtc != candidate.ExpectedUtc ||
                 options.LanguagePrefix != candidate.LanguagePrefix || options.GatewayMode != candidate.GatewayMode ||
@@ -94,12 +94,12 @@ namespace GuardDesk
             options = candidate;
             ioIssue = "";
             if (networkChanged) CancelOutdatedPin(AdvanceNetworkGeneration());
-            if (local || stopping || starting)
+            if (baselineChanged || stopping || starting)
             {
                 environmentRevision++;
                 decision.Reset();
                 if (runningScan != null) runningScan.Cancel();
-                if (local)
+                if (baselineChanged)
                 {
                     results.Clear();
                     lastScan = null;
@@ -111,7 +111,7 @@ namespace GuardDesk
             Schedule();
             RefreshStatus();
             if (page == 0 || page == 1 || page == 3) RenderPage();
-            if (local || starting) { if (!busy && options.Automatic) Scan(local ? "配置复查" : "恢复巡检"); }
+            if (baselineChanged || starting) { if (!busy && options.Automatic) Scan(baselineChanged ? "配置复查" : "恢复巡检"); }
             return true;
         }
 

@@ -71,7 +71,7 @@ namespace GuardDesk
         private void SettingsPage()
         {
             Section("巡检与处置");
-            StackPanel options = Stack();
+            StackPanel panel = Stack();
             CheckBox automatic = FormToggle("自动巡检", this.options.Automatic);
             CheckBox notify = FormToggle("显示提醒通知", this.options.Notify);
             CheckBox pet = FormToggle("显示桌面宠物", this.options.PetVisible);
@@ -81,22 +81,22 @@ namespace GuardDesk
             autoSetting = automatic;
             petSetting = pet;
             gatewaySetting = gateway;
-            options.Children.Add(automatic);
-            Gap(options, 6);
+            panel.Children.Add(automatic);
+            Gap(panel, 6);
             TextBox interval = FormInput("检测间隔（秒）", this.options.Interval.ToString(CultureInfo.InvariantCulture), 4);
             interval.Width = 100;
-            FormField(options, "检测间隔（1 至 3600 秒）", interval);
-            Gap(options, 12);
-            options.Children.Add(notify);
-            options.Children.Add(closeOnMismatch);
-            options.Children.Add(Description("启用后，首次发现出口不符会在 3 秒后复测。再次不符时向本会话的可识别 Gallebex 桌面窗口发送关闭请求。未保存的内容可能丢失。"));
-            Gap(options, 10);
-            options.Children.Add(gateway);
-            options.Children.Add(Description("流量由上游路由器接管时，可跳过本机代理内核与 TUN 要求。"));
-            Gap(options, 5);
-            options.Children.Add(startup);
-            options.Children.Add(pet);
-            Gap(options, 12);
+            FormField(panel, "检测间隔（1 至 3600 秒）", interval);
+            Gap(panel, 12);
+            panel.Children.Add(notify);
+            panel.Children.Add(closeOnMismatch);
+            panel.Children.Add(Description("启用后，首次发现出口不符会在 3 秒后复测。再次不符时向本会话的可识别 Gallebex 桌面窗口发送关闭请求。未保存的内容可能丢失。"));
+            Gap(panel, 10);
+            panel.Children.Add(gateway);
+            panel.Children.Add(Description("流量由上游路由器接管时，可跳过本机代理内核与 TUN 要求。"));
+            Gap(panel, 5);
+            panel.Children.Add(startup);
+            panel.Children.Add(pet);
+            Gap(panel, 12);
             WrapPanel themes = new WrapPanel();
             RadioButton system = ThemeChoice("跟随系统", "system");
             RadioButton light = ThemeChoice("浅色", "light");
@@ -104,8 +104,8 @@ namespace GuardDesk
             themes.Children.Add(system);
             themes.Children.Add(light);
             themes.Children.Add(dark);
-            FormField(options, "界面主题", themes);
-            Gap(options, 14);
+            FormField(panel, "界面主题", themes);
+            Gap(panel, 14);
             WrapPanel actions = new WrapPanel();
             Button save = ButtonOf("保存设置", delegate
             {
@@ -142,9 +142,9 @@ namespace GuardDesk
             save.Margin = new Thickness(0, 0, 8, 4);
             actions.Children.Add(save);
             actions.Children.Add(ButtonOf("退出程序", ExitApp));
-            options.Children.Add(actions);
-            activeSettingsMessage = FormMessage(options);
-            body.Children.Add(Card(options));
+            panel.Children.Add(actions);
+            activeSettingsMessage = FormMessage(panel);
+            body.Children.Add(Card(panel));
             Section("Gallebex 桌面端");
             StackPanel gallebex = Stack();
             gallebex.Children.Add(Description("你可以向当前 Windows 会话里识别到的 Gallebex 桌面窗口发送关闭请求。"));
