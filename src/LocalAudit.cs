@@ -386,7 +386,7 @@ namespace GuardDesk
                         string path = null;
                         try { path = process.MainModule.FileName; }
                         catch (Exception error) when (error is System.ComponentModel.Win32Exception || error is InvalidOperationException || error is NotSupportedException) { }
-                        if (Diagnostics.IsDesktopPath(path)) desktop = true; else code = true;
+                        if (Diagnostics.IsDesktopPath(path)) desktop = true; else if (path != null) code = true;
                     }
             }
             catch (InvalidOperationException) { }

@@ -200,6 +200,7 @@ namespace GuardDesk
             }
             catch (Exception error) when (error is WebException || error is IOException)
             {
+                (error as WebException)?.Response?.Close();
                 token.ThrowIfCancellationRequested();
                 row.UnknownReason = "探针不可达";
                 row.Detail = "未能从 " + Host(probe) + " 取得应答（" + error.GetType().Name + "）。";
